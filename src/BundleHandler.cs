@@ -75,7 +75,7 @@ namespace ABundle
             }
 
             string localPath = ABundleVersion.persistentAssetPath + "/" + bundleName;
-            if (!ABundleUtil.FileExists(localPath))
+            if (!ABundleVersion.development && !ABundleUtil.FileExists(localPath))
             {
                 return;
             }
