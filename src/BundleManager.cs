@@ -79,10 +79,10 @@ namespace ABundle
                 bundleAsset.bundleUpdate.update -= Update;
             }
             //强制释放所有加载的包
-            var enu = bundleHandlerDic.Values.GetEnumerator();
+            var enu = new List<BundleHandler>(bundleHandlerDic.Values).GetEnumerator();
             while (enu.MoveNext())
             {
-                enu.Current.UnLoad();
+                RemoveBundleHandler(enu.Current.BundleName);
             }
 
             update = null;
@@ -165,6 +165,10 @@ namespace ABundle
             if (bundleHandlerDic.ContainsKey(bundleName))
             {
                 //包已经被加载过了
+                if (!allDependenList.Contains(bundleName))
+                {
+                    allDependenList.Add(bundleName);
+                }
                 return;
             }
             else
@@ -181,6 +185,7 @@ namespace ABundle
                 else
                 {
                     LoadBundleHandler(bundleName);
+                    allDependenList.Add(bundleName);
                 }
             }
             //之前没有判断过这个bundle的时候。从所有依赖表中读取一下依赖关系

@@ -27,7 +27,7 @@ namespace ABundle.Tests
             Launch();
             Assert.Equal("Hero", Load("Prefabs/Hero/Hero").asset.name);
             bundleAsset.DebugAllBundleInfo();
-            Assert.Contains("prefabscommon , referenceCount: 0", log.ToString());
+            Assert.Contains("prefabscommon , referenceCount: 1", log.ToString());
             Assert.Equal("Shared", bundleAsset.LoadAsset("Prefabs/Common", "Shared", typeof(UnityEngine.Object)).asset.name);
             Assert.Equal("a.txt", Load("FilePack/Cfg/a.txt").asset.name);
             Assert.Null(Load("Prefabs/Hero/Missing").asset);
@@ -102,13 +102,18 @@ namespace ABundle.Tests
         public void DebugAllBundleInfoAndDestroy()
         {
             Launch();
+            // prefabscommon 先被加载，prefabshero 依赖它也要计数；Destroy 时它的计数在遍历中归零
+            var shared = Load("Prefabs/Common/Shared");
             Load("Prefabs/Hero/Hero");
+            shared.UnLoad();
             var called = false;
             bundleAsset.LoadAssetAsync("DirPack/LuaScript/main", typeof(UnityEngine.Object), ao => called = true);
             bundleAsset.DebugAllBundleInfo();
             Assert.Contains("prefabshero , referenceCount: 1", log.ToString());
+            Assert.Contains("prefabscommon , referenceCount: 1", log.ToString());
 
             bundleAsset.Destroy();
+            Assert.Contains("prefabscommon 被释放", log.ToString());
             Assert.Contains("prefabshero 被释放", log.ToString());
             Assert.Contains("dirpackluascript 被释放", log.ToString());
             Assert.False(FrameLoop.RunUntil(() => called, 0.5f));

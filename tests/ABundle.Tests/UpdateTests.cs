@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using ABundle;
 using UnityEngine;
 using Xunit;
@@ -34,7 +35,7 @@ namespace ABundle.Tests
         }
 
         [Fact]
-        public void LaterLaunchReadsTheLocalVersionAndMissingVersionFileIsAnError()
+        public void LaterLaunchReadsTheLocalVersion()
         {
             MakePackage("1", Bundles());
             Run(false);
@@ -45,11 +46,34 @@ namespace ABundle.Tests
             Assert.Equal(ABundleStateEnum.finish, Run(false));
             Assert.Equal("Changed\n", RawText("prefabshero"));
             Assert.Equal("md5local", ABundleVersion.versionFileMD5);
+        }
 
-            File.Delete(Application.streamingAssetsPath + "/raw/versionCode.txt");
-            Run(false);
-            Assert.Equal(ABundleStateEnum.error, states[1]);
+        [Fact]
+        public void PackageErrorsStopTheStartBeforeTheVersionIsSaved()
+        {
+            MakePackage("1", Bundles());
+            var raw = Application.streamingAssetsPath + "/raw/";
+            File.Move(raw + "versionCode.txt", raw + "versionCode.bak");
+            Assert.Equal(ABundleStateEnum.error, Run(false));
             Assert.Equal(ABundleVersion.textConfig["unkonwVersionFile"], messages[1]);
+            File.Move(raw + "versionCode.bak", raw + "versionCode.txt");
+
+            // 缺少最后一个数据块，或者数据块损坏：报错，不保存版本，也不再回调 finish
+            var lastChunk = raw + "byte" + (Directory.GetFiles(raw, "byte*").Length - 1) + ".raw";
+            File.Move(lastChunk, raw + "chunk.bak");
+            Assert.Equal(ABundleStateEnum.error, Run(false));
+            Assert.False(FrameLoop.RunUntil(() => states.Contains(ABundleStateEnum.finish), 0.5f));
+            File.Move(raw + "chunk.bak", lastChunk);
+            var firstChunk = File.ReadAllBytes(raw + "byte1.raw");
+            File.WriteAllBytes(raw + "byte1.raw", new byte[] { 0xF0 }.Concat(firstChunk.Skip(1)).ToArray());
+            Run(false);
+            Assert.False(FrameLoop.RunUntil(() => states.Contains(ABundleStateEnum.finish), 0.5f));
+            Assert.Contains(messages, m => m.StartsWith(ABundleVersion.textConfig["fileDeCodeError"] + "prefabshero"));
+            Assert.False(File.Exists(RawPath + "/buildCode.txt"));
+
+            File.WriteAllBytes(raw + "byte1.raw", firstChunk);
+            Assert.Equal(ABundleStateEnum.finish, Run(false));
+            Assert.Equal("Hero\n", RawText("prefabshero"));
         }
 
         [Fact]
@@ -64,12 +88,16 @@ namespace ABundle.Tests
             updated["prefabshero"] = "HeroV2\n";
             updated["newbundle"] = "New\n";
             MakeCdn("1.0|md5b|2", updated);
-            // 没有变的文件和已经下载过的文件都不在 CDN 上，再下载就会出错
+            // 没有变的文件不在 CDN 上，再下载就会出错；newbundle 下载失败：报错，不保存版本
             File.Delete(CdnPath + "/assets/prefabscommon");
-            File.Delete(CdnPath + "/assets/newbundle");
-            File.WriteAllText(root + "/persistent/temp/downHandler.txt", VersionList(new System.Collections.Generic.Dictionary<string, string> { { "newbundle", "New\n" } }));
-            File.WriteAllBytes(root + "/persistent/temp/newbundle", ABundleUtil.CompressionBytes(ABundleUtil.GetBytes("New\n")));
+            File.Move(CdnPath + "/assets/newbundle", root + "/newbundle");
+            Assert.Equal(ABundleStateEnum.error, Run(true));
+            Assert.False(FrameLoop.RunUntil(() => states.Contains(ABundleStateEnum.finish), 0.5f));
+            Assert.Equal(VersionList(Bundles()), RawText("version.txt"));
 
+            // 已经下载过的文件记在 downHandler.txt 里，不再下载
+            File.Move(root + "/newbundle", CdnPath + "/assets/newbundle");
+            File.Delete(CdnPath + "/assets/prefabshero");
             Assert.Equal(ABundleStateEnum.finish, Run(true));
             Assert.DoesNotContain(ABundleStateEnum.error, states);
             Assert.Equal("HeroV2\n", RawText("prefabshero"));
@@ -117,6 +145,15 @@ namespace ABundle.Tests
             ABundleVersion.confimCancelEvent = (msg, answer) => answer(true);
             Assert.Equal(ABundleStateEnum.finish, Run(true));
             Assert.Equal("HeroV2\n", RawText("prefabshero"));
+
+            // 下载的文件损坏：报错，不保存版本
+            MakeCdn("1.0|md5c|1", Bundles());
+            File.WriteAllText(CdnPath + "/assets/prefabshero", "<html>error</html>");
+            Run(true);
+            Assert.False(FrameLoop.RunUntil(() => states.Contains(ABundleStateEnum.finish), 0.5f));
+            Assert.StartsWith(ABundleVersion.textConfig["fileDeCodeError"] + "prefabshero", messages[messages.Count - 1]);
+            ABundleVersion.DeCodeVersionFormatStr(RawText("versionCode.txt"));
+            Assert.Equal("md5b", ABundleVersion.versionFileMD5);
 
             Application.internetReachability = NetworkReachability.NotReachable;
             Assert.Equal(ABundleStateEnum.error, Run(true));

@@ -13,6 +13,7 @@ namespace ABundle
         private int lzmFileCount;
         private int finishCount;
         private object lockObject = new object();
+        private string decompressError;
         private List<string> allFileNameList;
         private List<byte[]> allFileBytesList;
 
@@ -123,6 +124,7 @@ namespace ABundle
                                     if (fileByteIndex < sourceLength)
                                     {
                                         aBundleAsset.CallStateEvent(ABundleStateEnum.error, ABundleVersion.textConfig["fileDeCodeError"] + fileName + " , byteLengh = " + fileByteIndex.ToString());
+                                        yield break;
                                     }
                                     else
                                     {
@@ -145,6 +147,11 @@ namespace ABundle
                             yield return new WaitForEndOfFrame();
                         }
                         yield return new WaitForSeconds(0.1f);
+                        if (decompressError != null)
+                        {
+                            aBundleAsset.CallStateEvent(ABundleStateEnum.error, decompressError);
+                            yield break;
+                        }
                         // 解压完成
                         // 存储新版本配置
                         ABundleVersion.SaveVersion();
@@ -154,6 +161,7 @@ namespace ABundle
                     else
                     {
                         aBundleAsset.CallStateEvent(ABundleStateEnum.error, www.error + " : " + www.url);
+                        yield break;
                     }
                 }
                 else
@@ -165,6 +173,7 @@ namespace ABundle
             else
             {
                 aBundleAsset.CallStateEvent(ABundleStateEnum.error, ABundleVersion.textConfig["unkonwVersionFile"]);
+                yield break;
             }
             allFileBytesList = null;
             allFileNameList = null;
@@ -209,8 +218,15 @@ namespace ABundle
             while (index > -1)
             {
                 string localPath = allFileNameList[index];
-                byte[] destBytes = ABundleUtil.DecompressBytes(allFileBytesList[index]);
-                ABundleUtil.WriteFileAllBytes(ABundleVersion.persistentAssetPath + "/" + localPath, destBytes);
+                try
+                {
+                    byte[] destBytes = ABundleUtil.DecompressBytes(allFileBytesList[index]);
+                    ABundleUtil.WriteFileAllBytes(ABundleVersion.persistentAssetPath + "/" + localPath, destBytes);
+                }
+                catch (Exception e)
+                {
+                    decompressError = ABundleVersion.textConfig["fileDeCodeError"] + localPath + " , " + e.Message;
+                }
                 index = GetLzmFileIndex();
                 System.Threading.Interlocked.Increment(ref finishCount);
             }

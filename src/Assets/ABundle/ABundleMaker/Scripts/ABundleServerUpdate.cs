@@ -15,6 +15,7 @@ namespace ABundle
         private int lzmFileCount;
         private int finishCount;
         private object lockObject = new object();
+        private string decompressError;
         private string[] lzmFilePaths = new string[0];
  
         public ABundleServerUpdate(ABundleAsset a)
@@ -150,6 +151,7 @@ namespace ABundle
                                                 {
                                                     aBundleAsset.CallStateEvent(ABundleStateEnum.error, ABundleVersion.textConfig["errorAssetUrl"] + req.error);
                                                     ABundleVersion.Log(req.uri);
+                                                    yield break;
                                                 }
                                             }
                                             if (System.IO.File.Exists(downHandlerPath))
@@ -167,6 +169,11 @@ namespace ABundle
                                             }
                                             yield return new WaitForSeconds(0.1f);
                                             
+                                            if (decompressError != null)
+                                            {
+                                                aBundleAsset.CallStateEvent(ABundleStateEnum.error, decompressError);
+                                                yield break;
+                                            }
                                             // 解压完成
                                             System.IO.Directory.Delete(ABundleVersion.persistentDataTempPath, true);
                                             System.IO.Directory.CreateDirectory(ABundleVersion.persistentDataTempPath);
@@ -250,9 +257,16 @@ namespace ABundle
             while (!string.IsNullOrEmpty(destPath))
             {
                 string newPath = System.IO.Path.GetFileName(destPath);
-                byte[] bytesInput = ABundleUtil.GetFileAllBytes(destPath);
-                bytesInput = ABundleUtil.DecompressBytes(bytesInput);
-                ABundleUtil.WriteFileAllBytes(ABundleVersion.persistentAssetPath + "/" + newPath, bytesInput);
+                try
+                {
+                    byte[] bytesInput = ABundleUtil.GetFileAllBytes(destPath);
+                    bytesInput = ABundleUtil.DecompressBytes(bytesInput);
+                    ABundleUtil.WriteFileAllBytes(ABundleVersion.persistentAssetPath + "/" + newPath, bytesInput);
+                }
+                catch (Exception e)
+                {
+                    decompressError = ABundleVersion.textConfig["fileDeCodeError"] + newPath + " , " + e.Message;
+                }
                 destPath = GetLzmFilePath();
                 System.Threading.Interlocked.Increment(ref finishCount);
             }
