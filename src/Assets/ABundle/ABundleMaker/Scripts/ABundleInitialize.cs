@@ -9,7 +9,7 @@ namespace ABundle
     public class ABundleInitialize
     {
         private ABundleAsset aBundleAsset;
-        private int _Globalindex;
+        private int globalIndex;
         private int lzmFileCount;
         private int finishCount;
         private object lockObject = new object();
@@ -139,7 +139,7 @@ namespace ABundle
                             }
                         }
                         lzmFileCount = allFileNameList.Count;
-                        UnDeCompAllAssets();
+                        DecompressAllAssets();
                         while (finishCount < lzmFileCount)
                         {
                             float process = (finishCount * 1f) / lzmFileCount;
@@ -185,12 +185,12 @@ namespace ABundle
 
 
 
-        private void UnDeCompAllAssets()
+        private void DecompressAllAssets()
         {
             int threadCount = SystemInfo.processorCount * 2;
             for (int i = 0; i < threadCount; i++)
             {
-                ThreadUnComAssets();
+                StartDecompressThread();
             }
         }
 
@@ -198,15 +198,15 @@ namespace ABundle
         {
             lock (lockObject)
             {
-                if (_Globalindex >= lzmFileCount)
+                if (globalIndex >= lzmFileCount)
                 {
                     return -1;
                 }
-                return _Globalindex++;
+                return globalIndex++;
             }
         }
 
-        private void ThreadUnComAssets()
+        private void StartDecompressThread()
         {
             System.Threading.Thread t = new System.Threading.Thread(DecompressFile);
             t.Start();

@@ -11,7 +11,7 @@ namespace ABundle
     {
         private ABundleAsset aBundleAsset;
 
-        private int _Globalindex;
+        private int globalIndex;
         private int lzmFileCount;
         private int finishCount;
         private object lockObject = new object();
@@ -160,7 +160,7 @@ namespace ABundle
                                             }
                                             lzmFilePaths = System.IO.Directory.GetFiles(ABundleVersion.persistentDataTempPath, "*", System.IO.SearchOption.AllDirectories);
                                             lzmFileCount = lzmFilePaths.Length;
-                                            UnDeCompAllAssets();
+                                            DecompressAllAssets();
                                             while (finishCount < lzmFileCount)
                                             {
                                                 float process = (finishCount * 1f) / lzmFileCount;
@@ -224,12 +224,12 @@ namespace ABundle
             }
         }
 
-        private void UnDeCompAllAssets()
+        private void DecompressAllAssets()
         {
             int threadCount = SystemInfo.processorCount * 2;
             for (int i = 0; i < threadCount; i++)
             {
-                ThreadUnComAssets();
+                StartDecompressThread();
             }
         }
 
@@ -237,15 +237,15 @@ namespace ABundle
         {
             lock (lockObject)
             {
-                if (_Globalindex >= lzmFileCount)
+                if (globalIndex >= lzmFileCount)
                 {
                     return null;
                 }
-                return lzmFilePaths[_Globalindex++];
+                return lzmFilePaths[globalIndex++];
             }
         }
 
-        private void ThreadUnComAssets()
+        private void StartDecompressThread()
         {
             System.Threading.Thread t = new System.Threading.Thread(DecompressFile);
             t.Start();
