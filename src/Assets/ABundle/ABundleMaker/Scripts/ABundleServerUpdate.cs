@@ -40,14 +40,14 @@ namespace ABundle
                     yield return req.SendWebRequest();
                     if (req.result == UnityWebRequest.Result.Success && string.IsNullOrEmpty(req.error) && req.downloadHandler!=null && !string.IsNullOrEmpty(req.downloadHandler.text))
                     {
-                        string[] serverLocalUrl = req.downloadHandler.text.Split('|');
-                        string cur_version = serverLocalUrl[0];
-                        string versionMD5 = serverLocalUrl[1];
-                        string bundleVersion = serverLocalUrl[2];
+                        string[] serverVersionCode = req.downloadHandler.text.Split('|');
+                        string cur_version = serverVersionCode[0];
+                        string versionMD5 = serverVersionCode[1];
+                        string bundleVersion = serverVersionCode[2];
                         string channelURL = "";
-                        if (serverLocalUrl.Length > 3)
+                        if (serverVersionCode.Length > 3)
                         {
-                            channelURL = serverLocalUrl[3];
+                            channelURL = serverVersionCode[3];
                         }
                         if (ABundleVersion.version.Equals(cur_version))
                         {
@@ -68,7 +68,7 @@ namespace ABundle
                                     var localVersionArr = new List<string>(ABundleUtil.LoadFileToText(ABundleVersion.persistentAssetPath + "/version.txt").Split(';'));
                                     var downHandlerPath = ABundleVersion.persistentDataTempPath + "/downHandler.txt";
                                     var downHandlerArr = new List<string>(ABundleUtil.LoadFileToText(downHandlerPath).Split(';'));
-                                    float totalMB = 0;
+                                    float totalKB = 0;
                                     var updateList = new List<string>();
                                     for (int i = 0, len = serverVersionArr.Count; i < len; i++)
                                     {
@@ -76,12 +76,12 @@ namespace ABundle
                                         {
                                             updateList.Add(serverVersionArr[i]);
                                             string lengthStr = serverVersionArr[i].Split(',')[2];
-                                            float fileMB = 0;
-                                            float.TryParse(lengthStr, out fileMB);
-                                            totalMB += fileMB;
+                                            float fileKB = 0;
+                                            float.TryParse(lengthStr, out fileKB);
+                                            totalKB += fileKB;
                                         }
                                     }
-                                    if (updateList.Count == 0 || totalMB == 0)
+                                    if (updateList.Count == 0 || totalKB == 0)
                                     {
                                         aBundleAsset.CallStateEvent(ABundleStateEnum.finish);
                                     }
@@ -91,7 +91,7 @@ namespace ABundle
                                         if (!ABundleUtil.IsWifi()&&ABundleVersion.confimCancelEvent!=null)
                                         {
                                             var confimState = -1;
-                                            ABundleVersion.confimCancelEvent(string.Format(ABundleVersion.textConfig["requipDownLoad"], (totalMB / 1024).ToString("f2")), (isConfim) =>
+                                            ABundleVersion.confimCancelEvent(string.Format(ABundleVersion.textConfig["requipDownLoad"], (totalKB / 1024).ToString("f2")), (isConfim) =>
                                              {
                                                  confimState = isConfim ? 1 : 0;
                                              });
@@ -121,7 +121,7 @@ namespace ABundle
                                                 req = UnityWebRequest.Get(ABundleVersion.serverAssetUrl + "/" + fileName);
                                                 req.downloadHandler = new DownloadHandlerFile(tempSavePath);
                                                 var unityWebRequest = req.SendWebRequest();
-                                                ulong lostDownByteLength=0;
+                                                ulong lastDownByteLength=0;
                                                 float useTime = 0;
                                                 float process = (i * 1f) / updateLen;
                                                 string msg = ABundleVersion.textConfig["downAssetFile"] + ((int)(process * 100f)).ToString() + "%";
@@ -131,14 +131,14 @@ namespace ABundle
                                                     {
                                                         useTime = 0;
                                                         var currDownloadByteLength = (ulong)(unityWebRequest.progress * req.downloadedBytes);
-                                                        float speed = (currDownloadByteLength - lostDownByteLength);
-                                                        lostDownByteLength = currDownloadByteLength;
+                                                        float speed = (currDownloadByteLength - lastDownByteLength);
+                                                        lastDownByteLength = currDownloadByteLength;
                                                         aBundleAsset.CallStateEvent(ABundleStateEnum.updateProcess, msg + "   " + (speed / 1024).ToString("f1") + " kb/s", process);
                                                     }
                                                     useTime += Time.deltaTime;
                                                     yield return new WaitForEndOfFrame();
                                                 }
-                                                if(lostDownByteLength==0)
+                                                if(lastDownByteLength==0)
                                                 {
                                                     aBundleAsset.CallStateEvent(ABundleStateEnum.updateProcess, msg + "   " + ((float)req.downloadedBytes / 1024).ToString("f1") + " kb/s", process);
                                                 }
