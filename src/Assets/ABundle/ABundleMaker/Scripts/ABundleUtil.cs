@@ -14,19 +14,19 @@ namespace ABundle
         {
             SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
             System.IO.MemoryStream inStream = new System.IO.MemoryStream(bytesInput);
-            byte[] properties2 = new byte[5];
-            inStream.Read(properties2, 0, 5);
+            byte[] properties = new byte[5];
+            inStream.Read(properties, 0, 5);
             byte[] fileLengthBytes = new byte[8];
             inStream.Read(fileLengthBytes, 0, 8);
             long fileLength = System.BitConverter.ToInt64(fileLengthBytes, 0);
-            decoder.SetDecoderProperties(properties2);
+            decoder.SetDecoderProperties(properties);
             bytesInput = new byte[fileLength];
-            System.IO.MemoryStream outStream2 = new System.IO.MemoryStream(bytesInput);
-            decoder.Code(inStream, outStream2, inStream.Length, fileLength, null);
-            outStream2.Flush();
-            outStream2.Close();
-            outStream2.Dispose();
-            outStream2 = null;
+            System.IO.MemoryStream outStream = new System.IO.MemoryStream(bytesInput);
+            decoder.Code(inStream, outStream, inStream.Length, fileLength, null);
+            outStream.Flush();
+            outStream.Close();
+            outStream.Dispose();
+            outStream = null;
             inStream.Flush();
             inStream.Close();
             inStream.Dispose();
