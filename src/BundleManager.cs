@@ -15,7 +15,7 @@ namespace ABundle
         private Dictionary<string, string> bundlePathToEnCodeNameDic;
 
         /// <summary>
-        /// BundleHandlerg更新
+        /// BundleHandler更新
         /// </summary>
         public Action update;
 

@@ -51,8 +51,7 @@ namespace ABundle
                 CallStateEvent(ABundleStateEnum.finish);
                 return;
             }
-            var bineitalize = new ABundleInitialize(this);
-            bineitalize.InitAsset(() =>
+            new ABundleInitialize(this).InitAsset(() =>
             {
                 if (isLauchServerUpdate)
                 {

@@ -53,16 +53,15 @@ namespace ABundle
                         infoByte = ABundleUtil.DecompressBytes(infoByte);
                         for (int k = 0, lenk = infoByte.Length; k < lenk; k++)
                         {
-                            infoByte[k] += (byte)1;
+                            infoByte[k] += 1;
                         }
                         var info = ABundleUtil.GetString(infoByte);
                         var fileArray = info.Split('\n');
-                        int ind = fileArray.Length;
                         int lostByteIndex = 0;
                         int lostByteLength = 0;
                         int currDownIndex = 1;
                         byte[] rawBytes = new byte[0];
-                        for (int i = 0; i < ind; i++)
+                        for (int i = 0; i < fileArray.Length; i++)
                         {
                             string fileName_LenStr = fileArray[i].TrimEnd('\r').Trim(' ');
                             if (!string.IsNullOrEmpty(fileName_LenStr))
@@ -130,7 +129,7 @@ namespace ABundle
                                     {
                                         for (int j = 0, len = currFileBytes.Length / 2; j < len; j++)
                                         {
-                                            currFileBytes[j] += (byte)1;
+                                            currFileBytes[j] += 1;
                                         }
                                         allFileNameList.Add(fileName);
                                         allFileBytesList.Add(currFileBytes);
